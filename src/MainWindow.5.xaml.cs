@@ -173,22 +173,5 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial record ScanDocumentsItemAttributes
-    {
-        private readonly bool readOnly;
-        private readonly bool hidden;
-        private readonly bool system;
-
-        public ScanDocumentsItemAttributes(
-            bool ReadOnly,
-            bool Hidden,
-            bool System)
-        {
-            readOnly = ReadOnly;
-            hidden = Hidden;
-            system = System;
-        }
-    }
-
     #endregion EdgeDrop
 }

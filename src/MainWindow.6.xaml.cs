@@ -45,8 +45,8 @@ namespace CaltaVia
             string ItemId,
             string Name,
             string Status,
-            string ErrorCode,
-            string Message);
+            string ErrorCode = "",
+            string Message = "");
 
         private sealed record ScanDocumentsRecycleWorkItem(
             string ItemId,

@@ -1,0 +1,9 @@
+namespace CaltaVia;
+
+internal enum ExpensePrintRequestDisposition
+{
+    Started,
+    CompletedReplay,
+    InFlightSame,
+    Conflict,
+}
