@@ -88,7 +88,7 @@ internal static class SmartPrintCalibrationHelper
         {
             File.AppendAllText(run.TracePath, JsonSerializer.Serialize(new { at = DateTimeOffset.UtcNow, step, detail }) + "\n", new UTF8Encoding(false));
         }
-        catch (IOException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             // The trace only helps after the fact; a failed write must not change the outcome.
         }

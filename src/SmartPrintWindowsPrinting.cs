@@ -103,18 +103,18 @@ internal sealed class SmartPrintWindowsPrinting
             var sizes = Conversion.GetPageSizes(pdf);
             if (sizes.Count == 0)
                 throw new SmartPrintValidationException("invalid_pdf", "PDF 没有可打印的页面，尚未向打印机提交作业。");
-            var layouts = sizes.Select((size, index) => ClassifyPage(size.Width, size.Height)
+            var paperIsA5 = sizes.Select((size, index) => ClassifyPage(size.Width, size.Height)
                 ?? throw new SmartPrintValidationException(
                     "unsupported_page_size",
                     $"第 {index + 1} 页（{size.Width:0} × {size.Height:0} pt）既不是 A4 也不是 A5，系统已停止打印，尚未向打印机提交作业。"))
                 .ToList();
             var pages = new List<(bool IsA5, UIElement Content)>();
-            for (int index = 0; index < layouts.Count; index++)
+            for (int index = 0; index < paperIsA5.Count; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                pages.Add((layouts[index].IsA5, RenderPdfPage(pdf, index, layouts[index])));
+                pages.Add((paperIsA5[index], RenderPdfPage(pdf, index, paperIsA5[index])));
             }
-            int a5Pages = layouts.Count(layout => layout.IsA5);
+            int a5Pages = paperIsA5.Count(isA5 => isA5);
             return Submit(
                 profile.QueueName,
                 $"{AppBranding.Name} {document.DocumentId} {attemptId}",
@@ -144,32 +144,37 @@ internal sealed class SmartPrintWindowsPrinting
             "A4-A5-A4 测试页已提交。请核对三页的纸型和边框后确认结果。");
     }
 
-    private sealed record PageLayout(bool IsA5, bool Landscape);
-
-    private static PageLayout? ClassifyPage(double width, double height)
+    /// <summary>True for A5, false for A4, null for any other size, in either orientation.</summary>
+    private static bool? ClassifyPage(double width, double height)
     {
         double shortSide = Math.Min(width, height), longSide = Math.Max(width, height);
         bool Near(double actual, double expected) => Math.Abs(actual - expected) <= PageSizeTolerance;
-        bool? isA5 = Near(shortSide, 595.28) && Near(longSide, 841.89) ? false
+        return Near(shortSide, 595.28) && Near(longSide, 841.89) ? false
             : Near(shortSide, 419.53) && Near(longSide, 595.28) ? true
             : null;
-        return isA5 is null ? null : new PageLayout(isA5.Value, width > height);
     }
 
     private static Size PaperSize(bool isA5) => isA5 ? new Size(559.37, 793.70) : new Size(793.70, 1122.52);
 
-    private static UIElement RenderPdfPage(byte[] pdf, int index, PageLayout layout)
+    private static UIElement RenderPdfPage(byte[] pdf, int index, bool isA5)
     {
-        // Landscape pages are turned to portrait here so every sheet goes through the driver the
-        // same way as the calibration pages did.
-        var options = new PDFtoImage.RenderOptions(Dpi: PrintDpi, WithAnnotations: true, WithFormFill: true,
-            Rotation: layout.Landscape ? PdfRotation.Rotate90 : PdfRotation.Rotate0);
-        using SKBitmap bitmap = Conversion.ToImage(pdf, index, options: options);
+        using SKBitmap bitmap = Conversion.ToImage(pdf, index, options: new PDFtoImage.RenderOptions(Dpi: PrintDpi, WithAnnotations: true, WithFormFill: true));
         using SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         // A PNG-backed frame keeps only the encoded page in memory until the job is written.
         BitmapFrame frame = BitmapFrame.Create(new MemoryStream(png.ToArray()), BitmapCreateOptions.None, BitmapCacheOption.Default);
-        Size paper = PaperSize(layout.IsA5);
-        return new Image { Source = frame, Width = paper.Width, Height = paper.Height, Stretch = Stretch.Fill };
+        Size paper = PaperSize(isA5);
+        // Landscape pages are turned onto portrait paper here (judged from the rendered image, so
+        // a page rotation in the PDF is already applied), so every sheet goes through the driver
+        // the way the calibration sheets did.
+        bool landscape = bitmap.Width > bitmap.Height;
+        return new Image
+        {
+            Source = frame,
+            Width = landscape ? paper.Height : paper.Width,
+            Height = landscape ? paper.Width : paper.Height,
+            Stretch = Stretch.Fill,
+            LayoutTransform = landscape ? new RotateTransform(90) : Transform.Identity,
+        };
     }
 
     private static UIElement CreateCalibrationContent(int number, bool isA5, string queueName, string calibrationId)
