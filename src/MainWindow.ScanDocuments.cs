@@ -37,6 +37,7 @@ public partial class MainWindow : Window
     private string _scanDocumentsWatcherAccount = "";
     private string _scanDocumentsWatcherBindingId = "";
     private int _scanDocumentsWatcherChangePending;
+    private bool _scanDocumentsDragOutInProgress;
     private bool _scanDocumentsDropTargetRequested;
     private bool _scanDocumentsDropTargetActive;
     private string _scanDocumentsDropTargetAccount = "";
@@ -148,7 +149,18 @@ public partial class MainWindow : Window
                     await HandleScanDocumentsRecycleAsync(request);
                     break;
                 case "dragOut":
-                    HandleScanDocumentsDragOut(request);
+                    // Items dragged out of the page and let go over this window are not an
+                    // Explorer drop: copying them back would only duplicate them.
+                    _scanDocumentsDragOutInProgress = true;
+                    try
+                    {
+                        HandleScanDocumentsDragOut(request);
+                    }
+                    finally
+                    {
+                        _scanDocumentsDragOutInProgress = false;
+                    }
+
                     break;
             }
         }
@@ -501,6 +513,8 @@ public partial class MainWindow : Window
         Browser.AllowExternalDrop = !_scanDocumentsDropTargetActive;
     }
 
+    private bool CanTakeScanDocumentsDrop => _scanDocumentsDropTargetActive && !_scanDocumentsDragOutInProgress;
+
     protected override void OnDragEnter(DragEventArgs e)
     {
         base.OnDragEnter(e);
@@ -516,7 +530,7 @@ public partial class MainWindow : Window
     private void SetScanDocumentsDropEffect(DragEventArgs e)
     {
         // Copy only: a drop must never move the user's files out of where they were.
-        e.Effects = _scanDocumentsDropTargetActive && e.Data.GetDataPresent(DataFormats.FileDrop)
+        e.Effects = CanTakeScanDocumentsDrop && e.Data.GetDataPresent(DataFormats.FileDrop)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
         e.Handled = true;
@@ -526,7 +540,7 @@ public partial class MainWindow : Window
     {
         base.OnDrop(e);
         e.Handled = true;
-        if (!_scanDocumentsDropTargetActive ||
+        if (!CanTakeScanDocumentsDrop ||
             e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } paths)
         {
             e.Effects = DragDropEffects.None;
