@@ -208,7 +208,6 @@ public class ScanDocumentsBridgePolicyTests
     [InlineData("createFolder", ",\"name\":\"a/b\"")]
     [InlineData("open", "")]
     [InlineData("copy", ",\"itemIds\":[]")]
-    [InlineData("copy", ",\"itemIds\":[\"item_1\",\"item_1\"]")]
     [InlineData("copy", ",\"itemIds\":[\"item_1\",\"../x\"]")]
     [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"direct\",\"assistantOwnerUsername\":\"carol\"")]
     [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"group\",\"recipientUsername\":\"bob\"")]
@@ -219,7 +218,7 @@ public class ScanDocumentsBridgePolicyTests
     }
 
     [Fact]
-    public void RequestNeedsAPlainIdAndAnAccountAndClampsItsListing()
+    public void RequestNeedsAPlainIdAndAnAccountAndIsNormalised()
     {
         using (var document = JsonDocument.Parse("{\"requestId\":\"a/b\",\"action\":\"getState\",\"accountUsername\":\"alice\"}"))
         {
@@ -233,6 +232,8 @@ public class ScanDocumentsBridgePolicyTests
         Assert.Equal("desc", request.SortDirection);
         Assert.True(TryParse("list", ",\"pageSize\":0", out request));
         Assert.Equal(ScanDocumentsBridgePolicy.DefaultPageSize, request!.PageSize);
+        Assert.True(TryParse("copy", ",\"itemIds\":[\"item_2\",\"item_1\",\"item_2\"]", out request));
+        Assert.Equal(new[] { "item_2", "item_1" }, request!.ItemIds);
     }
 
     private static bool TryParse(string action, string fields, out ScanDocumentsRequest? request, string account = " alice ")
