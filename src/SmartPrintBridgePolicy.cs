@@ -27,12 +27,7 @@ internal static class SmartPrintBridgePolicy
     private const int MaximumQueueNameLength = 256;
     private const int MaximumUrlLength = 2048;
 
-    internal static bool IsTrustedSource(Uri? source)
-        => source is { IsAbsoluteUri: true } &&
-           source.Scheme == Uri.UriSchemeHttps &&
-           source.IsDefaultPort &&
-           string.IsNullOrEmpty(source.UserInfo) &&
-           string.Equals(source.Host, AppBranding.PortalHost, StringComparison.OrdinalIgnoreCase);
+    internal static bool IsTrustedSource(Uri? source) => AppBranding.IsPortalUri(source);
 
     /// <summary>
     /// Reads a request; reason is the error code for the page: "invalid_request_id" when the id
