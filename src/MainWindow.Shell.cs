@@ -137,6 +137,13 @@ public partial class MainWindow : Window
             return;
         }
 
+        // A superseded navigation or a link that became a download is not a failed page.
+        if (e.WebErrorStatus is CoreWebView2WebErrorStatus.OperationCanceled
+            or CoreWebView2WebErrorStatus.ConnectionAborted)
+        {
+            return;
+        }
+
         // The mask keeps the window controls reachable while the portal cannot be shown.
         StartupStageText.Text = "安和办公系统暂时无法访问";
         RecoveryTitle.Text = "页面没有载入";
