@@ -212,8 +212,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Answers a request that is still tracked and then forgets it, so a request released with
-    /// its session, or already answered, is never answered again.
+    /// Answers a request that is still tracked, or whose context was bound after a release forgot
+    /// it, and then forgets it, so a request released with its session, or already answered, is
+    /// never answered again.
     /// </summary>
     private void PostScanDocumentsResult(
         string requestId,
@@ -223,7 +224,7 @@ public partial class MainWindow : Window
         string message = "",
         object? payload = null)
     {
-        var tracked = _scanDocumentsRequestAccounts.ContainsKey(requestId);
+        var tracked = _scanDocumentsRequestAccounts.ContainsKey(requestId) || _scanDocumentsRequestContexts.ContainsKey(requestId);
         DiscardScanDocumentsRequest(requestId);
         if (tracked)
         {
@@ -260,7 +261,7 @@ public partial class MainWindow : Window
         object? payload = null)
     {
         if (!_scanDocumentsRequestContexts.TryGetValue(requestId, out var context) ||
-            !await IsScanDocumentsRequestContextCurrentAsync(context))
+            !await IsScanDocumentsRequestCookieSnapshotCurrentAsync(context))
         {
             DiscardScanDocumentsRequest(requestId);
             return;
@@ -280,7 +281,7 @@ public partial class MainWindow : Window
     {
         // Tracking is checked after the cookie read too: the request may be dropped meanwhile.
         if (!_scanDocumentsRequestContexts.TryGetValue(request.RequestId, out var context) ||
-            !await IsScanDocumentsRequestContextCurrentAsync(context) ||
+            !await IsScanDocumentsRequestCookieSnapshotCurrentAsync(context) ||
             !_scanDocumentsRequestAccounts.ContainsKey(request.RequestId))
         {
             return false;

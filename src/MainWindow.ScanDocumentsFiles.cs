@@ -316,6 +316,7 @@ public partial class MainWindow : Window
                     throw SourceChanged();
                 }
 
+                File.SetAttributes(entry.SourcePath, File.GetAttributes(entry.SourcePath) & ~FileAttributes.ReadOnly);
                 File.Delete(entry.SourcePath);
                 deletedAny = true;
             }
@@ -329,6 +330,7 @@ public partial class MainWindow : Window
                     throw SourceChanged();
                 }
 
+                File.SetAttributes(entry.SourcePath, File.GetAttributes(entry.SourcePath) & ~FileAttributes.ReadOnly);
                 Directory.Delete(entry.SourcePath, false);
                 deletedAny = true;
             }

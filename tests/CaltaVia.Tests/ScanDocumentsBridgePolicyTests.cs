@@ -191,7 +191,7 @@ public class ScanDocumentsBridgePolicyTests
     [InlineData("rename", ",\"itemId\":\"item_1\",\"name\":\"新名称.pdf\"")]
     [InlineData("createFolder", ",\"name\":\"新建文件夹\"")]
     [InlineData("recycle", ",\"itemIds\":[\"item_1\",\"item_2\"]")]
-    [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"direct\",\"recipientUsername\":\"bob\"")]
+    [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"user\",\"recipientUsername\":\"bob\"")]
     [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"assistant\",\"assistantOwnerUsername\":\"carol\"")]
     [InlineData("setDropTarget", ",\"active\":true")]
     public void EachActionShapeParses(string action, string fields)
@@ -210,7 +210,7 @@ public class ScanDocumentsBridgePolicyTests
     [InlineData("copy", ",\"itemIds\":[]")]
     [InlineData("copy", ",\"itemIds\":[\"item_1\",\"../x\"]")]
     [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"direct\",\"assistantOwnerUsername\":\"carol\"")]
-    [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"group\",\"recipientUsername\":\"bob\"")]
+    [InlineData("send", ",\"itemIds\":[\"item_1\"],\"recipientType\":\"assistant\",\"recipientUsername\":\"bob\"")]
     [InlineData("list", ",\"cursor\":\"page-2\"")]
     public void RequestMissingWhatItsActionNeedsIsRefused(string action, string fields)
     {
