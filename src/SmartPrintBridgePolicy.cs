@@ -132,13 +132,13 @@ internal static class SmartPrintBridgePolicy
     /// <summary>
     /// The document's identity alone: a retry of the same print under a new request id matches,
     /// while the same attempt id with another document does not. The queue is left out because
-    /// printing always goes to the saved profile's queue.
+    /// printing always goes to the saved profile's queue, and the download address because a
+    /// retry may carry a freshly signed one for the same document.
     /// </summary>
     internal static string CreatePrintFingerprint(SmartPrintRequest request)
         => Hash(
             request.Document?.DocumentId,
             request.Document?.SourceKind,
-            request.Document?.DownloadUri.AbsoluteUri,
             request.Document?.Sha256);
 
     private static bool TryParseDocument(JsonElement element, out SmartPrintDocumentRequest? document)

@@ -29,8 +29,11 @@ internal sealed class SmartPrintWindowsPrinting
     // PDF sizes are in points; 8 pt (under 3 mm) absorbs rounding in how generators write A4/A5.
     private const double PageSizeTolerance = 8;
     private static readonly EnumeratedPrintQueueTypes[] QueueTypes = { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections };
-    // Queues that end in a file, a viewer or a fax never put paper in a tray.
-    private static readonly string[] VirtualMarkers = { "PDF", "XPS", "OneNote", "Fax", "PORTPROMPT:", "FILE:", "NUL:" };
+    // Queues that end in a file, a viewer or a fax never put paper in a tray. They are told by
+    // their port and by Windows' own virtual drivers: office printers' drivers may carry "XPS",
+    // "PDF" or "Fax" in their names.
+    private static readonly string[] VirtualPorts = { "PORTPROMPT:", "FILE:", "NUL:", "SHRFAX:", "XPSPort:" };
+    private static readonly string[] VirtualDrivers = { "Microsoft Print To PDF", "Microsoft XPS Document Writer", "OneNote", "Microsoft Shared Fax Driver" };
 
     internal IReadOnlyList<SmartPrintPrinterSnapshot> ListPrinters()
     {
@@ -74,8 +77,11 @@ internal sealed class SmartPrintWindowsPrinting
         if (profile.State == "stale")
             return profile;
         snapshot ??= FindPrinter(profile.QueueName);
+        // An unreadable driver hashes its capabilities as absent; a passing spooler error is no
+        // change of setup, and the print's own ticket validation still stops the job.
         string reason = snapshot is null ? "printer_not_found"
-            : !string.Equals(snapshot.Fingerprint, profile.Fingerprint, StringComparison.Ordinal) ? "printer_fingerprint_changed"
+            : snapshot.State != "capabilities_unavailable" &&
+              !string.Equals(snapshot.Fingerprint, profile.Fingerprint, StringComparison.Ordinal) ? "printer_fingerprint_changed"
             : "";
         if (reason.Length > 0)
         {
@@ -285,9 +291,17 @@ internal sealed class SmartPrintWindowsPrinting
 
     private static SmartPrintPrinterSnapshot? FindPrinter(string queueName)
     {
-        using var server = new LocalPrintServer();
-        PrintQueue? queue = FindQueue(server, queueName);
-        return queue is null ? null : Snapshot(queue, DefaultQueueName());
+        try
+        {
+            using var server = new LocalPrintServer();
+            PrintQueue? queue = FindQueue(server, queueName);
+            return queue is null ? null : Snapshot(queue, DefaultQueueName());
+        }
+        catch (PrintSystemException)
+        {
+            // A stopped spooler or an unreachable print server: nothing has been sent yet.
+            throw new SmartPrintValidationException("printer_offline", "打印机脱机或不可用，请检查电源和连接。");
+        }
     }
 
     private static PrintQueue? FindQueue(LocalPrintServer server, string queueName)
@@ -306,8 +320,8 @@ internal sealed class SmartPrintWindowsPrinting
         string queueName = queue.FullName;
         string driver = queue.QueueDriver?.Name ?? "";
         string port = queue.QueuePort?.Name ?? "";
-        bool isVirtual = VirtualMarkers.Any(marker =>
-            driver.Contains(marker, StringComparison.OrdinalIgnoreCase) || port.Contains(marker, StringComparison.OrdinalIgnoreCase));
+        bool isVirtual = VirtualPorts.Any(marker => port.Contains(marker, StringComparison.OrdinalIgnoreCase)) ||
+                         VirtualDrivers.Any(marker => driver.Contains(marker, StringComparison.OrdinalIgnoreCase));
         bool offline = queue.IsOffline || queue.IsNotAvailable;
         bool paused = queue.IsPaused;
         bool readable = true, a4 = false, a5 = false, autoSelect = false, perPage = false;

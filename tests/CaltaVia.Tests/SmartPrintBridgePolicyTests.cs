@@ -39,7 +39,9 @@ public class SmartPrintBridgePolicyTests
         Assert.Equal(Sha.ToLowerInvariant(), request.Document!.Sha256);
         Assert.Equal("oa.health-office.example", request.Document.DownloadUri.Host);
 
-        var retry = Parse(PrintRequest(requestId: "req-2")).Request!;
+        var retryJson = PrintRequest(requestId: "req-2");
+        retryJson["document"]!["downloadUrl"] = "https://oa.health-office.example/api/print/doc-1.pdf?signature=2";
+        var retry = Parse(retryJson).Request!;
         var other = Parse(PrintRequest(documentId: "doc-2")).Request!;
         Assert.Equal(SmartPrintBridgePolicy.CreatePrintFingerprint(request), SmartPrintBridgePolicy.CreatePrintFingerprint(retry));
         Assert.NotEqual(SmartPrintBridgePolicy.CreatePrintFingerprint(request), SmartPrintBridgePolicy.CreatePrintFingerprint(other));
