@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         {
             return ScanDocumentsSessionProbeResult.NetworkUnavailable();
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             // Any other failure after a navigation is reported as a session change so callers
             // re-establish identity rather than retry against a stale page.

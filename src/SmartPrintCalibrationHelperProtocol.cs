@@ -74,6 +74,20 @@ internal static class SmartPrintCalibrationPaths
             try { File.Delete(path); }
             catch { }
         }
+        // WriteJsonAtomic names its temp files "<target>.<process id>.<guid>.tmp", so a write that
+        // failed before its move leaves one that only a pattern finds.
+        foreach (var target in new[] { run.RequestPath, run.ResultPath, run.StagePath })
+        {
+            try
+            {
+                foreach (var temp in Directory.EnumerateFiles(Path.GetDirectoryName(target)!, Path.GetFileName(target) + ".*.tmp"))
+                {
+                    try { File.Delete(temp); }
+                    catch { }
+                }
+            }
+            catch { }
+        }
     }
 
     /// <summary>
