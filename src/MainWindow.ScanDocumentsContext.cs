@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             NormalizeScanDocumentsAccount(request.AccountUsername),
             cookieHeader,
             _scanDocumentsRendererGeneration,
-            _scanDocumentsActiveSessionCancellation!.Token);
+            _scanDocumentsActiveSessionCancellation.Token);
     }
 
     /// <summary>
@@ -497,8 +497,8 @@ public partial class MainWindow : Window
                     false,
                     "binding_unavailable",
                     "原来连接的文件夹现在是快捷链接或目录联接，请重新连接真实文件夹。");
-            using var _ = Directory.EnumerateFileSystemEntries(binding.RootPath).GetEnumerator();
-            _.MoveNext();
+            using var enumerator = Directory.EnumerateFileSystemEntries(binding.RootPath).GetEnumerator();
+            enumerator.MoveNext();
             return new ScanDocumentsBindingAvailability(true, "", "");
         }
         catch (UnauthorizedAccessException)
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(directoryId))
             directoryId = RegisterScanDocumentsItem(accountKey, binding, binding.RootPath, true);
-        if (!_scanDocumentsItems.TryGetValue(directoryId!, out var reference) ||
+        if (!_scanDocumentsItems.TryGetValue(directoryId, out var reference) ||
             !reference.AccountKey.Equals(accountKey, StringComparison.OrdinalIgnoreCase) ||
             !reference.BindingId.Equals(binding.BindingId, StringComparison.Ordinal) ||
             !reference.IsDirectory)
@@ -606,7 +606,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(directoryId))
             directoryId = RegisterScanDocumentsItem(accountKey, binding, binding.RootPath, true);
-        if (!_scanDocumentsItems.TryGetValue(directoryId!, out var reference) ||
+        if (!_scanDocumentsItems.TryGetValue(directoryId, out var reference) ||
             !reference.AccountKey.Equals(accountKey, StringComparison.OrdinalIgnoreCase) ||
             !reference.BindingId.Equals(binding.BindingId, StringComparison.Ordinal) ||
             !reference.IsDirectory)
@@ -639,7 +639,7 @@ public partial class MainWindow : Window
                 "没有权限读取这个文件夹，请在 Windows 中调整权限或更换文件夹。",
                 originalError);
         }
-        catch (Exception originalError) when (originalError is IOException)
+        catch (IOException originalError)
         {
             throw new ScanDocumentsOperationException(
                 "stale_item", "文件夹信息已经变化，请刷新后重试。", originalError);
@@ -711,11 +711,11 @@ public partial class MainWindow : Window
         }
         // Directories are compared by creation time, so a folder deleted and recreated at the same
         // path is caught even though it exists.
-        var rawDirectoryCreationTimeUtcTicks = TryReadScanDocumentsDirectoryCreationTimeUtcTicks(reference.Path);
-        if (rawDirectoryCreationTimeUtcTicks is null ||
+        var directoryCreationTimeUtcTicks = TryReadScanDocumentsDirectoryCreationTimeUtcTicks(reference.Path);
+        if (directoryCreationTimeUtcTicks is null ||
             !ScanDocumentsBridgePolicy.IsDirectorySnapshotCurrent(
                 reference.ExpectedCreationTimeUtcTicks,
-                rawDirectoryCreationTimeUtcTicks.Value))
+                directoryCreationTimeUtcTicks.Value))
             throw new ScanDocumentsOperationException(
                 "stale_item", "文件夹在选择后已经被替换，请刷新目录并重新选择后再操作。");
     }

@@ -6,8 +6,6 @@ namespace CaltaVia;
 
 public partial class MainWindow : Window
 {
-    #region EdgeDrop
-
     private sealed partial record ScanDocumentsItemReference
     {
         /// <summary>
@@ -172,6 +170,4 @@ public partial class MainWindow : Window
             return entry;
         }
     }
-
-    #endregion EdgeDrop
 }

@@ -45,7 +45,7 @@ namespace CaltaVia
             // When parsing fails, requestId and action are read straight from the raw JSON on a
             // best-effort basis, so the page can still match the error to its request. Either one
             // may be empty.
-            if (!SmartPrintBridgePolicy.TryParseRequest(root, out var request, out var requestIdReason) || request == null)
+            if (!SmartPrintBridgePolicy.TryParseRequest(root, out var request, out var reason) || request == null)
             {
                 string requestId = root.TryGetProperty("requestId", out var id) && id.ValueKind == JsonValueKind.String
                     ? id.GetString()?.Trim() ?? ""
@@ -62,7 +62,7 @@ namespace CaltaVia
                     "",
                     "",
                     "",
-                    requestIdReason,
+                    reason,
                     "智能打印请求没有通过本机安全校验。"));
                 return true;
             }
@@ -532,7 +532,7 @@ namespace CaltaVia
                         _smartPrintState.CompleteAttempt(
                             request.AttemptId,
                             fingerprint,
-                            "submission_started",
+                            SmartPrintStateStore.SubmissionStarted,
                             "",
                             "");
                         // Set only after the attempt has been durably recorded as

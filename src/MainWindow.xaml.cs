@@ -636,11 +636,10 @@ namespace CaltaVia
                         return;
                     }
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     // Unexpected exception details are not passed to the page. Only a generic
                     // message is sent.
-                    _ = exception;
                     results.Add(new { item_id = request.ItemIds[index], status = "error", message = "发送没有完成，请检查网络或文件占用后重试。" });
                     if (!await PostScanDocumentsSendProgressAsync(request, index, references.Count, "error"))
                     {
