@@ -1,23 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Printing;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Interop;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Shell;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using Windows.Graphics.Printing;
 
 namespace CaltaVia;
 

@@ -1,38 +1,14 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Packaging;
 using System.Linq;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Printing;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Forms;
-using Windows.Graphics.Printing;
-using System.Windows.Markup;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using System.Xml.Linq;
 using Microsoft.Win32;
-using SkiaSharp;
-using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using DataFormats = System.Windows.DataFormats;
-using DragDropEffects = System.Windows.DragDropEffects;
-using DragEventArgs = System.Windows.DragEventArgs;
-using PrintDialog = System.Windows.Controls.PrintDialog;
 using Microsoft.Web.WebView2.Core;
-using WebViewUriContext = Microsoft.Web.WebView2.Core.CoreWebView2ContentLoadingEventArgs;
 
 namespace CaltaVia;
 

@@ -1,31 +1,8 @@
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Formats.Tar;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Printing;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
-using Windows.Devices.Enumeration;
-using Windows.Graphics.Imaging;
-using Windows.Media.Capture;
-using Windows.Storage.Streams;
-using ComboBox = System.Windows.Controls.ComboBox;
-using PDFtoImage;
-using System.Security.AccessControl;
-using WinForms = System.Windows.Forms;
-
-
 
 namespace CaltaVia
 {
