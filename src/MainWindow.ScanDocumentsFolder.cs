@@ -375,10 +375,10 @@ public partial class MainWindow : Window
         {
             // Enumeration is lazy, so checking cancellation per entry lets a superseded listing
             // stop at its next entry instead of finishing a large folder.
-            foreach (var globalPath in Directory.EnumerateFileSystemEntries(directoryPath))
+            foreach (var entryPath in Directory.EnumerateFileSystemEntries(directoryPath))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var name = Path.GetFileName(globalPath);
+                var name = Path.GetFileName(entryPath);
                 // The query filter runs before any attribute read, so non-matching names cost no
                 // extra I/O. Total then counts matches only, not the whole folder.
                 if (!string.IsNullOrWhiteSpace(request.Query) &&
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    var initialAttributes = File.GetAttributes(globalPath);
+                    var initialAttributes = File.GetAttributes(entryPath);
                     // Reparse entries are not presented as actionable, so root/share/volume
                     // redirection cannot become an unscoped traversal path.
                     if ((initialAttributes & FileAttributes.ReparsePoint) != 0)
@@ -400,15 +400,15 @@ public partial class MainWindow : Window
                     var isDirectory = (initialAttributes & FileAttributes.Directory) != 0;
                     // A FileInfo is created only for files, so directories report a null size.
                     // Under a size sort they compare only among other folders.
-                    FileInfo? fileInfo = isDirectory ? null : new FileInfo(globalPath);
+                    FileInfo? fileInfo = isDirectory ? null : new FileInfo(entryPath);
                     entries.Add(new ScanDocumentsDirectoryEntry(
-                        globalPath,
+                        entryPath,
                         name,
                         isDirectory,
-                        isDirectory ? "" : Path.GetExtension(globalPath),
+                        isDirectory ? "" : Path.GetExtension(entryPath),
                         fileInfo?.Length,
-                        isDirectory ? Directory.GetCreationTimeUtc(globalPath) : fileInfo!.CreationTimeUtc,
-                        isDirectory ? Directory.GetLastWriteTimeUtc(globalPath) : fileInfo!.LastWriteTimeUtc,
+                        isDirectory ? Directory.GetCreationTimeUtc(entryPath) : fileInfo!.CreationTimeUtc,
+                        isDirectory ? Directory.GetLastWriteTimeUtc(entryPath) : fileInfo!.LastWriteTimeUtc,
                         initialAttributes));
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -726,23 +726,23 @@ public partial class MainWindow : Window
         CancellationToken cancellationToken)
     {
         var results = new List<ScanDocumentsOperationItemResult>();
-        foreach (var sourceGlobalPath in clipboard.Paths)
+        foreach (var sourcePath in clipboard.Paths)
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Trimming the trailing separator makes a path like "D:\a\" yield "a". A drive root
             // yields an empty name, and the placeholder is used only to label the error.
-            var trimmedName = Path.GetFileName(Path.TrimEndingDirectorySeparator(sourceGlobalPath));
+            var trimmedName = Path.GetFileName(Path.TrimEndingDirectorySeparator(sourcePath));
             var itemName = string.IsNullOrWhiteSpace(trimmedName) ? "未命名项目" : trimmedName;
             try
             {
                 // Existence is checked first, so a vanished source reports source_missing rather
                 // than the generic failure from GetAttributes.
-                if (!File.Exists(sourceGlobalPath) && !Directory.Exists(sourceGlobalPath))
+                if (!File.Exists(sourcePath) && !Directory.Exists(sourcePath))
                 {
                     throw new ScanDocumentsOperationException("source_missing", "源项目已经不存在。");
                 }
 
-                var sourceAttributes = File.GetAttributes(sourceGlobalPath);
+                var sourceAttributes = File.GetAttributes(sourcePath);
                 // Links and junctions are refused so the paste cannot pull content from outside
                 // the selected source into the folder.
                 if ((sourceAttributes & FileAttributes.ReparsePoint) != 0)
@@ -750,44 +750,44 @@ public partial class MainWindow : Window
                     throw new ScanDocumentsOperationException("reparse_not_allowed", "快捷链接或目录联接不能安全粘贴到投影目录。");
                 }
 
-                EnsureScanDocumentsClipboardSourceIsSafe(sourceGlobalPath, cancellationToken);
+                EnsureScanDocumentsClipboardSourceIsSafe(sourcePath, cancellationToken);
 
                 if (!ScanDocumentsBridgePolicy.IsSafeEntryName(trimmedName))
                 {
                     throw new ScanDocumentsOperationException("invalid_source", "不能把磁盘根目录或无效项目粘贴到投影目录。");
                 }
 
-                var destinationGlobalPath = CreateUniqueScanDocumentsDestination(destinationDirectory, trimmedName);
-                if (Directory.Exists(sourceGlobalPath))
+                var destinationPath = CreateUniqueScanDocumentsDestination(destinationDirectory, trimmedName);
+                if (Directory.Exists(sourcePath))
                 {
                     // The check uses the unique destination path, so pasting a folder into itself
                     // or into a descendant is refused before any copy starts.
-                    if (ScanDocumentsBridgePolicy.IsPathWithinRoot(sourceGlobalPath, destinationGlobalPath))
+                    if (ScanDocumentsBridgePolicy.IsPathWithinRoot(sourcePath, destinationPath))
                     {
                         throw new ScanDocumentsOperationException("recursive_copy", "不能把文件夹粘贴到它自身或它的子文件夹中。");
                     }
 
                     if (clipboard.Cut)
                     {
-                        MoveScanDocumentsDirectory(sourceGlobalPath, destinationGlobalPath, cancellationToken);
+                        MoveScanDocumentsDirectory(sourcePath, destinationPath, cancellationToken);
                     }
                     else
                     {
-                        CopyScanDocumentsDirectory(sourceGlobalPath, destinationGlobalPath, cancellationToken);
+                        CopyScanDocumentsDirectory(sourcePath, destinationPath, cancellationToken);
                     }
                 }
                 else if (clipboard.Cut)
                 {
-                    MoveScanDocumentsFile(sourceGlobalPath, destinationGlobalPath, cancellationToken);
+                    MoveScanDocumentsFile(sourcePath, destinationPath, cancellationToken);
                 }
                 else
                 {
-                    CopyScanDocumentsFile(sourceGlobalPath, destinationGlobalPath, cancellationToken);
+                    CopyScanDocumentsFile(sourcePath, destinationPath, cancellationToken);
                 }
 
                 // File-operation results are item-scoped. Never emit a tokenized identity
                 // or an absolute destination path back across the renderer boundary.
-                results.Add(new ScanDocumentsOperationItemResult("", Path.GetFileName(destinationGlobalPath), "completed"));
+                results.Add(new ScanDocumentsOperationItemResult("", Path.GetFileName(destinationPath), "completed"));
             }
             catch (OperationCanceledException)
             {
