@@ -5,9 +5,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 
 namespace CaltaVia;
 

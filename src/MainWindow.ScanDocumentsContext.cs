@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
 
 namespace CaltaVia;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading;
 using System.Windows;
-using Microsoft.Win32;
 
 namespace CaltaVia
 {
